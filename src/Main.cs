@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using GTA;
 using GTA.Native;
@@ -100,9 +101,9 @@ namespace KillStreak
                     processedPeds.Add(pedHandle);
                 }
             }
-            // Bounds memory by forgetting every handle once 250 are stored; a corpse still lying
-            // in the world is then seen as new and, if the player damaged it, counted again.
-            if (processedPeds.Count > 250) processedPeds.Clear();
+            // Bounds memory: once more than 250 handles are stored, forget those of peds no longer
+            // in the world, so a corpse still lying there is never judged again.
+            if (processedPeds.Count > 250) processedPeds.IntersectWith(allPeds.Select(p => p.Handle));
         }
 
         private void RegisterKillInstant()

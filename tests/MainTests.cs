@@ -163,5 +163,15 @@ namespace KillStreak.Tests
             Start().RaiseTick();
             Assert.Contains("Lifetime Kills: 1\nLifetime Deaths: 1\nLifetime K/D: 1.00\nRecord Streak: 1\n", Screen);
         }
+
+        [Fact]
+        public void CorpseIsNotCreditedAgainOnceMoreThan250AreHandled()
+        {
+            var script = Start();
+            for (int i = 0; i < 251; i++) World.CreatePed().Kill(Player);
+            script.RaiseTick();
+            script.RaiseTick();
+            Assert.Contains("Current Kills: 251\n", Screen);
+        }
     }
 }
