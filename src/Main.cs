@@ -23,6 +23,7 @@ namespace KillStreak
         private int multiKillCount = 0;
         private DateTime lastKillTime = DateTime.MinValue;
         private DateTime nextDeathCheck = DateTime.MinValue;
+        private bool deathCounted = false;
 
         private ScriptSettings config;
         private bool soundsEnabled;
@@ -58,7 +59,7 @@ namespace KillStreak
             foreach (Ped ped in allPeds)
             {
                 int pedHandle = ped.Handle;
-                if (ped.IsDead && !processedPeds.Contains(pedHandle))
+                if (ped.IsDead && pedHandle != playerHandle && !processedPeds.Contains(pedHandle))
                 {
                     // A kill is credited when the source of death is the player, or a vehicle
                     // whose driver seat (-1) holds the player.
@@ -212,11 +213,13 @@ namespace KillStreak
 
         private void CheckForPlayerDeath()
         {
-            // The player stays dead for several ticks; the 5 second hold-off stops one death from
-            // being counted once per tick.
+            // The player stays dead for several ticks, often longer than the 5 second hold-off, so a
+            // death is counted once and the next only after the player is seen alive again.
+            if (!Game.Player.Character.IsDead) deathCounted = false;
             if (DateTime.Now < nextDeathCheck) return;
-            if (Game.Player.Character.IsDead)
+            if (Game.Player.Character.IsDead && !deathCounted)
             {
+                deathCounted = true;
                 sessionDeaths++; lifeDeaths++;
                 currentStreak = 0; multiKillCount = 0;
                 nextDeathCheck = DateTime.Now.AddSeconds(5);

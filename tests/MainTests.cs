@@ -100,7 +100,7 @@ namespace KillStreak.Tests
         }
 
         [Fact]
-        public void DeathIsNotCountedAgainForFiveSeconds()
+        public void DeathIsCountedOnceWhileThePlayerStaysDead()
         {
             var script = Start();
             Player.Kill(null);
@@ -109,6 +109,10 @@ namespace KillStreak.Tests
             Assert.Contains("Current Deaths: 1\n", Screen);
             Thread.Sleep(5100);
             script.RaiseTick();
+            Assert.Contains("Current Deaths: 1\n", Screen);
+            Player.IsDead = false;
+            script.RaiseTick();
+            Die(script);
             Assert.Contains("Current Deaths: 2\n", Screen);
         }
 
