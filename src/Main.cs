@@ -255,10 +255,8 @@ namespace KillStreak
         {
             // Turns 0..1 fractions into canvas pixels; for example x 0.78 becomes 998.4 and the
             // value column at x + 0.12 becomes 1152.
-            var lblTxt = new TextElement(label, new PointF(x * 1280f, y * 720f), 0.38f, Color.White);
-            lblTxt.Draw();
-            var valTxt = new TextElement(val, new PointF((x + 0.12f) * 1280f, y * 720f), 0.4f, valColor, GTA.UI.Font.ChaletComprimeCologne, Alignment.Left);
-            valTxt.Draw();
+            new TextElement(label, new PointF(x * 1280f, y * 720f), 0.38f, Color.White).Draw();
+            new TextElement(val, new PointF((x + 0.12f) * 1280f, y * 720f), 0.4f, valColor, GTA.UI.Font.ChaletComprimeCologne, Alignment.Left).Draw();
         }
 
         /// <summary>
