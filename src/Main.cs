@@ -114,7 +114,7 @@ namespace KillStreak
             currentStreak++;
             if (currentStreak > recordStreak) recordStreak = currentStreak;
 
-            // multiKillCount is set here and reset on death but no shown code reads it; banners
+            // multiKillCount is set here and reset on death but nothing reads it; banners
             // follow currentStreak alone.
             if ((DateTime.Now - lastKillTime).TotalSeconds <= 18) multiKillCount++;
             else multiKillCount = 1;
